@@ -467,18 +467,18 @@ namespace BraveRen
 
         private static void LaunchReplacement(string currentExePath, string stagedPath, string updateId, string expectedSha256)
         {
-            string batPath = Path.Combine(Path.GetTempPath(), "TELRIREL_Apply_" + updateId + ".ps1");
+            string scriptPath = Path.Combine(Path.GetTempPath(), "TELRIREL_Apply_" + updateId + ".ps1");
             // Use a PowerShell replacement script for update installation.
             using (var scriptStream = typeof(AutoUpdater).Assembly.GetManifestResourceStream("TELRIREL.UpdateReplacement.ps1"))
             using (var scriptReader = new StreamReader(scriptStream))
-                File.WriteAllText(batPath, scriptReader.ReadToEnd());
+                File.WriteAllText(scriptPath, scriptReader.ReadToEnd());
             // Both paths are Base64-encoded UTF-8, so spaces, quotes or other characters in them
             // cannot break the command-line argument parsing.
             Func<string, string> encode = value => Convert.ToBase64String(Encoding.UTF8.GetBytes(value));
             Process.Start(new ProcessStartInfo
             {
                 FileName = Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe"),
-                Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"" + batPath + "\" -ParentId " + Process.GetCurrentProcess().Id + " -TargetBase64 " + encode(currentExePath) + " -StageBase64 " + encode(stagedPath) + " -ExpectedHash " + expectedSha256,
+                Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"" + scriptPath + "\" -ParentId " + Process.GetCurrentProcess().Id + " -TargetBase64 " + encode(currentExePath) + " -StageBase64 " + encode(stagedPath) + " -ExpectedHash " + expectedSha256,
                 CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden
             });
         }
