@@ -183,7 +183,7 @@ namespace BraveRen
                     return result;
 
                 // Use a per-check ticks query alongside explicit no-cache headers so caches, proxies and reverse proxies all revalidate the manifest.
-                string versionUrl = "https://updates.cloud-desktop.example/version.json?t=" + DateTime.UtcNow.Ticks;
+                string versionUrl = ManifestUrl + "?t=" + DateTime.UtcNow.Ticks;
                 string json = await DownloadManifestAsync(versionUrl);
                 var manifest = UpdateManifest.FromJson(json);
                 if (manifest == null || string.IsNullOrWhiteSpace(manifest.Version))
