@@ -333,7 +333,7 @@ namespace BraveRen
             IDisposable sessionUpdateHold = null;
             try
             {
-                // The activity hold is taken before the session check, presumably so a session
+                // The activity hold is taken before the session check so a session
                 // cannot start between the check and the swap. It is disposed in finally.
                 sessionUpdateHold = DesktopActivity.BeginUpdate();
                 if (RdpSessionManager.IsSessionActive)
